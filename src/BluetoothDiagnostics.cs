@@ -92,20 +92,20 @@ internal static class BluetoothDiagnostics
         if (!OperatingSystem.IsWindows())
         {
             return new DiagnosticsMessage(
-                os: os,
-                arch: arch,
-                osOk: false,
-                hasAdapter: false,
-                radio: null,
-                radioName: null,
-                ble: false,
-                peripheral: false,
-                central: false,
-                problems: new[] { Problem.NotWindows },
-                detail: null,
-                canHost: false,
-                canJoin: false,
-                type: "diagnostics");
+                Os: os,
+                Arch: arch,
+                OsOk: false,
+                Adapter: false,
+                Radio: null,
+                RadioName: null,
+                Ble: false,
+                Peripheral: false,
+                Central: false,
+                Problems: new[] { Problem.NotWindows },
+                Detail: null,
+                CanHost: false,
+                CanJoin: false,
+                Event: "diagnostics");
         }
 
         if (!osOk) problems.Add(Problem.OsVersion);
@@ -217,20 +217,20 @@ internal static class BluetoothDiagnostics
         // without canJoin. For example, peripheral true with central false gives both false.
         bool canHost = canJoin && peripheral;
         return new DiagnosticsMessage(
-            os: os,
-            arch: arch,
-            osOk: osOk,
-            hasAdapter: hasAdapter,
-            radio: radio,
-            radioName: radioName,
-            ble: ble,
-            peripheral: peripheral,
-            central: central,
-            problems: problems.ToArray(),
-            detail: detail,
-            canHost: canHost,
-            canJoin: canJoin,
-            type: "diagnostics");
+            Os: os,
+            Arch: arch,
+            OsOk: osOk,
+            Adapter: hasAdapter,
+            Radio: radio,
+            RadioName: radioName,
+            Ble: ble,
+            Peripheral: peripheral,
+            Central: central,
+            Problems: problems.ToArray(),
+            Detail: detail,
+            CanHost: canHost,
+            CanJoin: canJoin,
+            Event: "diagnostics");
     }
 
     internal static async Task<FixResultMessage> ApplyFixAsync(string action)

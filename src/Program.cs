@@ -25,7 +25,7 @@ internal sealed record ErrorMessage(
 internal sealed record CapabilityMessage(
     [property: JsonPropertyName("peripheral")] bool Peripheral,
     [property: JsonPropertyName("central")] bool Central,
-    [property: JsonPropertyName("reason")] string Reason,
+    [property: JsonPropertyName("reason")] string? Reason,
     [property: JsonPropertyName("ev")] string Event = "capability");
 
 internal sealed record DiagnosticsMessage(
@@ -33,21 +33,38 @@ internal sealed record DiagnosticsMessage(
     [property: JsonPropertyName("arch")] string Arch,
     [property: JsonPropertyName("osOk")] bool OsOk,
     [property: JsonPropertyName("adapter")] bool Adapter,
-    [property: JsonPropertyName("radio")] string Radio,
-    [property: JsonPropertyName("radioName")] string RadioName,
+    [property: JsonPropertyName("radio")] string? Radio,
+    [property: JsonPropertyName("radioName")] string? RadioName,
     [property: JsonPropertyName("ble")] bool Ble,
     [property: JsonPropertyName("peripheral")] bool Peripheral,
     [property: JsonPropertyName("central")] bool Central,
     [property: JsonPropertyName("problems")] IReadOnlyList<string> Problems,
-    [property: JsonPropertyName("detail")] string Detail,
+    [property: JsonPropertyName("detail")] string? Detail,
     [property: JsonPropertyName("canHost")] bool CanHost,
     [property: JsonPropertyName("canJoin")] bool CanJoin,
     [property: JsonPropertyName("ev")] string Event = "diagnostics");
 
 internal sealed record FixResultMessage(
     [property: JsonPropertyName("ok")] bool Ok,
-    [property: JsonPropertyName("message")] string Message,
+    [property: JsonPropertyName("message")] string? Message,
     [property: JsonPropertyName("ev")] string Event = "fix");
+
+internal sealed record ReadyMessage(
+    [property: JsonPropertyName("ev")] string Event = "ready");
+
+internal sealed record StageMessage(
+    [property: JsonPropertyName("stage")] string Stage,
+    [property: JsonPropertyName("ev")] string Event = "stage");
+
+internal sealed record PeerMessage(
+    [property: JsonPropertyName("ev")] string Event = "peer");
+
+internal sealed record DataMessage(
+    [property: JsonPropertyName("data")] string Data,
+    [property: JsonPropertyName("ev")] string Event = "data");
+
+internal sealed record PeerLostMessage(
+    [property: JsonPropertyName("ev")] string Event = "peer-lost");
 
 [SupportedOSPlatform("windows10.0.19041")]
 internal static class Program
