@@ -77,7 +77,7 @@ internal sealed partial class GattGuestRole
         }
         catch (Exception ex)
         {
-            ReleaseAttempt(attemptDevice, attemptSession, attemptService, attemptTransmit);
+            ReleaseConnection(attemptDevice, attemptSession, attemptService, attemptTransmit);
             // A stale attempt ends quietly; anything else, a timeout included, is a failed attempt.
             try { EnsureCurrent(observedGeneration); }
             catch (OperationCanceledException) { return; }
@@ -97,23 +97,34 @@ internal sealed partial class GattGuestRole
         return result.Characteristics.FirstOrDefault();
     }
 
-    private void ReleaseAttempt(
-        BluetoothLEDevice? attemptDevice,
-        GattSession? attemptSession,
-        GattDeviceService? attemptService,
-        GattCharacteristic? attemptTransmit)
+    /// <summary>
+    /// Releases a connection, a whole one on dispose or the part an attempt opened. Handlers are
+    /// detached first so releasing the link raises nothing into this role.
+    /// </summary>
+    private void ReleaseConnection(
+        BluetoothLEDevice? releasedDevice,
+        GattSession? releasedSession,
+        GattDeviceService? releasedService,
+        GattCharacteristic? releasedTransmit)
     {
-        // Handlers are detached first so releasing the link raises nothing into this role.
-        if (attemptTransmit != null) attemptTransmit.ValueChanged -= OnNotificationReceived;
-        if (attemptSession != null)
+        if (releasedTransmit != null)
         {
-            attemptSession.SessionStatusChanged -= OnSessionStatusChanged;
-            try { attemptSession.MaintainConnection = false; }
-            catch { /* The Bluetooth connection may already be closed. */ }
-            attemptSession.Dispose();
+            releasedTransmit.ValueChanged -= OnNotificationReceived;
         }
-        if (attemptDevice != null) attemptDevice.ConnectionStatusChanged -= OnConnectionStatusChanged;
-        attemptService?.Dispose();
-        attemptDevice?.Dispose();
+        if (releasedSession != null)
+        {
+            releasedSession.SessionStatusChanged -= OnSessionStatusChanged;
+            // The session is told to stop holding the link before it is disposed.
+            try { releasedSession.MaintainConnection = false; }
+            catch { /* The Bluetooth connection may already be closed. */ }
+            releasedSession.Dispose();
+        }
+        if (releasedDevice != null)
+        {
+            releasedDevice.ConnectionStatusChanged -= OnConnectionStatusChanged;
+        }
+
+        releasedService?.Dispose();
+        releasedDevice?.Dispose();
     }
 }

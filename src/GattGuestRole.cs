@@ -342,25 +342,7 @@ internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
             transmitCharacteristic = null;
         }
 
-        if (localCharacteristic != null)
-        {
-            localCharacteristic.ValueChanged -= OnNotificationReceived;
-        }
-        if (localSession != null)
-        {
-            localSession.SessionStatusChanged -= OnSessionStatusChanged;
-            // The session is told to stop holding the link before it is disposed.
-            try { localSession.MaintainConnection = false; }
-            catch { /* The Bluetooth connection may already be closed. */ }
-            localSession.Dispose();
-        }
-        if (localDevice != null)
-        {
-            localDevice.ConnectionStatusChanged -= OnConnectionStatusChanged;
-        }
-
-        localService?.Dispose();
-        localDevice?.Dispose();
+        ReleaseConnection(localDevice, localSession, localService, localCharacteristic);
         Interlocked.Exchange(ref hasPeer, 0);
         // Both background tasks are awaited before the token source is disposed, because they
         // still hold its token.

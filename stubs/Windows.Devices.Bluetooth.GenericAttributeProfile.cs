@@ -18,7 +18,6 @@ public enum GattCommunicationStatus
 public enum GattSessionStatus
 {
     Closed = 0,
-    Active = 1,
 }
 
 [Flags]
