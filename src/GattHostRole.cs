@@ -30,6 +30,8 @@ internal sealed class GattHostRole(BluetoothRoleEvents events) : IBluetoothRole,
             throw new InvalidOperationException("The Bluetooth host is already active.");
 
         lifetime = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        // DisposeAsync clears lifetime, so its token is kept for use after the awaits below.
+        var lifetimeToken = lifetime.Token;
         var created = await GattServiceProvider.CreateAsync(serviceUuid);
         if (created.Error != Windows.Devices.Bluetooth.BluetoothError.Success || created.ServiceProvider is null)
             throw new InvalidOperationException(BluetoothErrorText.HostSetup);
@@ -46,6 +48,9 @@ internal sealed class GattHostRole(BluetoothRoleEvents events) : IBluetoothRole,
         });
         if (transmit.Error != Windows.Devices.Bluetooth.BluetoothError.Success || transmit.Characteristic is null)
             throw new InvalidOperationException(BluetoothErrorText.HostSetup);
+        // A role disposed while its service was being created attaches no handlers and never
+        // advertises; Start ends with cancellation, as when disposal interrupts the wait below.
+        lifetimeToken.ThrowIfCancellationRequested();
         receiveCharacteristic = receive.Characteristic;
         transmitCharacteristic = transmit.Characteristic;
         receiveCharacteristic.WriteRequested += OnWriteRequested;
@@ -65,14 +70,14 @@ internal sealed class GattHostRole(BluetoothRoleEvents events) : IBluetoothRole,
         // Advertising must reach a terminal status within 12 seconds. A timeout becomes an
         // advertising error, while cancellation by the caller or disposal propagates as
         // cancellation.
-        using var startedTimeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        using var startedTimeout = CancellationTokenSource.CreateLinkedTokenSource(lifetimeToken);
         startedTimeout.CancelAfter(TimeSpan.FromSeconds(12));
         GattServiceProviderAdvertisementStatus startedStatus;
         try
         {
             startedStatus = await advertisingStarted.Task.WaitAsync(startedTimeout.Token);
         }
-        catch (OperationCanceledException) when (!lifetime.IsCancellationRequested)
+        catch (OperationCanceledException) when (!lifetimeToken.IsCancellationRequested)
         {
             throw new InvalidOperationException(BluetoothErrorText.Advertising);
         }
