@@ -17,7 +17,7 @@ internal sealed partial class GattGuestRole
         GattCharacteristic? attemptTransmit = null;
         try
         {
-            await bf.StageAsync(BluetoothStage.Connecting);
+            await events.StageAsync(BluetoothStage.Connecting);
             EnsureCurrent(observedGeneration);
             using var attemptTimeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime!.Token);
             attemptTimeout.CancelAfter(ConnectAttemptTimeout);
@@ -73,7 +73,7 @@ internal sealed partial class GattGuestRole
             attemptService = null;
             attemptTransmit = null;
             Interlocked.Exchange(ref hasPeer, 1);
-            await bf.PeerAsync();
+            await events.PeerAsync();
         }
         catch (Exception ex)
         {

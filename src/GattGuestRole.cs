@@ -8,7 +8,7 @@ namespace BravaVia.NearbyBluetoothHelper;
 
 internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
 {
-    private BluetoothRoleEvents bf;
+    private BluetoothRoleEvents events;
 
     private static readonly TimeSpan ConnectAttemptTimeout = TimeSpan.FromSeconds(20);
     private static readonly TimeSpan ScanReportInterval = TimeSpan.FromSeconds(10);
@@ -46,7 +46,7 @@ internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
 
     public GattGuestRole(BluetoothRoleEvents events)
     {
-        bf = events;
+        this.events = events;
         // One drain loop reads while several notification callbacks may write; continuations run
         // asynchronously so a writer's thread never runs the consumer.
         inboundNotifications = Channel.CreateBounded<byte[]>(new BoundedChannelOptions(1024)
@@ -87,7 +87,7 @@ internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
             throw new InvalidOperationException(BluetoothErrorText.Scanning);
         }
         scanReportTask = ReportScanStatsAsync(lifetime.Token);
-        await bf.ReadyAsync();
+        await events.ReadyAsync();
     }
 
     private async Task ReportScanStatsAsync(CancellationToken cancellationToken)
@@ -99,7 +99,7 @@ internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
                 await Task.Delay(ScanReportInterval, cancellationToken);
                 // Reporting stops for good once a peer is found or the role is shut down.
                 if (Volatile.Read(ref active) == 0 || HasPeer) return;
-                await bf.ScanAsync(
+                await events.ScanAsync(
                     Volatile.Read(ref advertisementsSeen),
                     Volatile.Read(ref advertisementsMatched));
             }
@@ -221,7 +221,7 @@ internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
         // The cooldown is written before connecting is cleared, so an advertisement that arrives
         // once the flag drops already sees the new not-before time.
         Volatile.Write(ref retryNotBeforeTicks, System.Environment.TickCount64 + RetryCooldownMilliseconds);
-        await bf.StageAsync("scanning");
+        await events.StageAsync("scanning");
         // Clearing this last reopens the gate for OnAdvertisementReceived to start the next
         // attempt.
         Interlocked.Exchange(ref connecting, 0);
@@ -247,7 +247,7 @@ internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
         try
         {
             await foreach (var bytes in inboundNotifications.Reader.ReadAllAsync(cancellationToken))
-                await bf.DataAsync(bytes);
+                await events.DataAsync(bytes);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -277,7 +277,7 @@ internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
         // hasPeer is cleared every time, but the lost-peer event goes out at most once per
         // instance because peerLostSent is never reset.
         if (Volatile.Read(ref active) == 0 || Interlocked.CompareExchange(ref peerLostSent, 1, 0) != 0) return;
-        await bf.PeerLostAsync();
+        await events.PeerLostAsync();
     }
 
     private async Task SafeFatalAsync(string message)
@@ -285,7 +285,7 @@ internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
         // After dispose no fatal is reported; report failures are swallowed because these calls
         // are often fire-and-forget.
         if (Volatile.Read(ref active) == 0) return;
-        try { await bf.FatalAsync(message); }
+        try { await events.FatalAsync(message); }
         catch { /* The outer process already owns the failure path. */ }
     }
 
