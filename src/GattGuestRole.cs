@@ -134,7 +134,7 @@ internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
                 // Payload per write is the negotiated PDU size minus 3 bytes of ATT write header,
                 // kept between 1 and 512. With MaxPduSize 247 each piece is 244 bytes; with 23 it
                 // is 20.
-                var bounded = Math.Min(512, Math.Max(1, currentSession.MaxPduSize - 3));
+                var bounded = Math.Min(WinRtBuffer.MaxGattAttributeBytes, Math.Max(1, currentSession.MaxPduSize - 3));
                 var count = Math.Min(bounded, payload.Length - offset);
                 var result = await characteristic.WriteValueWithResultAsync(
                     WinRtBuffer.FromBytes(payload.Slice(offset, count)),
@@ -221,7 +221,7 @@ internal sealed partial class GattGuestRole : IBluetoothRole, IAsyncDisposable
         // The cooldown is written before connecting is cleared, so an advertisement that arrives
         // once the flag drops already sees the new not-before time.
         Volatile.Write(ref retryNotBeforeTicks, System.Environment.TickCount64 + RetryCooldownMilliseconds);
-        await events.StageAsync("scanning");
+        await events.StageAsync(BluetoothStage.Scanning);
         // Clearing this last reopens the gate for OnAdvertisementReceived to start the next
         // attempt.
         Interlocked.Exchange(ref connecting, 0);

@@ -117,7 +117,7 @@ internal sealed class GattHostRole(BluetoothRoleEvents events) : IBluetoothRole,
                 // The negotiated size is clamped to 1..512 so a zero size cannot stall the loop
                 // and no chunk exceeds 512 bytes. With MaxNotificationSize 20, a 45-byte payload
                 // goes out as 20, 20 and 5 bytes.
-                var notificationSize = Math.Clamp((int)client.MaxNotificationSize, 1, 512);
+                var notificationSize = Math.Clamp((int)client.MaxNotificationSize, 1, WinRtBuffer.MaxGattAttributeBytes);
                 var thisSize = Math.Min(notificationSize, payload.Length - offset);
                 var result = await characteristic.NotifyValueAsync(
                     WinRtBuffer.FromBytes(payload.Slice(offset, thisSize)),
