@@ -295,16 +295,16 @@ internal static class BluetoothDiagnostics
         var access = await Radio.RequestAccessAsync();
         if (access != RadioAccessStatus.Allowed)
         {
-            return Denied(access);
+            return FixResultFor(access);
         }
 
         // SetStateAsync also returns a RadioAccessStatus, so the same mapping turns Allowed into
         // success.
         var result = await radio.SetStateAsync(RadioState.On);
-        return Denied(result);
+        return FixResultFor(result);
     }
 
-    private static FixResultMessage Denied(RadioAccessStatus status)
+    private static FixResultMessage FixResultFor(RadioAccessStatus status)
     {
         return status switch
         {
